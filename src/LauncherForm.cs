@@ -11,7 +11,7 @@ namespace EvtaLia {
     /// step to run at a time.
     /// </summary>
     public class LauncherForm : Form {
-        private const string PatcherVersion = "v1.3.3";
+        private const string PatcherVersion = BuildVersion.Value;
         private readonly Button update = new Button();
         private readonly Button play = new Button();
         private readonly Label status = new Label();
@@ -146,7 +146,7 @@ namespace EvtaLia {
                 status.Text = "Your client is up to date.";
                 // The notice appears when the release lists a patcher sequence higher than this
                 // build's.
-                currentFile.Text = PatcherNotice.NewerAvailable(session.Plan.Release, BuildVersion.Sequence) ? "A new DORVADOR Patcher is available. Download it from the DORVADOR website." : "";
+                currentFile.Text = PatcherNotice.NewerAvailable(session.Plan.Release, BuildVersion.Sequence) ? PatcherNotice.NewerMessage : "";
                 version.Text = session.ReadyRelease.version;
                 progress.Style = ProgressBarStyle.Continuous; progress.Value = 1000;
             } else if (required) {
