@@ -51,7 +51,7 @@ namespace EvtaLia.Tests {
             updater.FetchFile = (url, path, size) => File.WriteAllBytes(path, blobs[url.Substring(url.LastIndexOf('/') + 1)]);
             updater.GameIsActive = () => gameRunning;
             updater.StartGame = started.Add;
-            updater.AfterInstall = index => { if (afterInstall != null) afterInstall(index); };
+            updater.AfterInstall = afterInstall;
             return updater;
         }
 
@@ -158,7 +158,7 @@ namespace EvtaLia.Tests {
         [Fact]
         public void AnExistingSeedFileIsNeverOverwritten() {
             File.WriteAllText(Client("eqclient.ini"), "mine");
-            var session = Installed(1, "eqgame.exe=game", "eqclient.ini=settings");
+            Installed(1, "eqgame.exe=game", "eqclient.ini=settings");
             Assert.Equal("mine", File.ReadAllText(Client("eqclient.ini")));
             Assert.DoesNotContain(Checked().Plan.Files, file => file.path == "eqclient.ini");
         }
