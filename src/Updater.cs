@@ -52,9 +52,9 @@ namespace EvtaLia
         public string MainAction { get { return CanInstall ? "Update" : CanPlay ? "Play" : ""; } }
         public Release ReadyRelease { get { if (!CanPlay) throw new InvalidOperationException("Check for updates before playing."); return Plan.Release; } }
 
-        public PatcherSession(Updater value, string address)
+        public PatcherSession(Updater updater, string address)
         {
-            engine = value;
+            engine = updater;
             endpoint = Updater.Endpoint(address);
             // Endpoint also accepts http; sessions require https.
             if (!endpoint.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
