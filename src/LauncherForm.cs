@@ -12,7 +12,7 @@ namespace EvtaLia {
     /// </summary>
     public class LauncherForm : Form {
         private const string PatcherVersion = BuildVersion.Value;
-        private readonly Button update = new Button();
+        private readonly Button retry = new Button();
         private readonly Button play = new Button();
         private readonly Label status = new Label();
         private readonly Label currentFile = new Label();
@@ -51,15 +51,15 @@ namespace EvtaLia {
             status.SetBounds(30, 402, 650, 26); status.Font = new Font("Segoe UI Semibold", 12F);
             currentFile.SetBounds(30, 435, 898, 24); currentFile.ForeColor = Color.FromArgb(166, 168, 163);
             progress.SetBounds(30, 472, 898, 9); progress.Maximum = 1000; progress.MarqueeAnimationSpeed = 35;
-            StyleButton(update, "Retry", new Rectangle(520, 520, 205, 48), false); update.Visible = false;
+            StyleButton(retry, "Retry", new Rectangle(520, 520, 205, 48), false); retry.Visible = false;
             StyleButton(play, "Play", new Rectangle(741, 520, 187, 48), true); play.Visible = false;
             details.Text = "Details"; details.SetBounds(30, 535, 150, 25); details.LinkColor = Color.FromArgb(199, 168, 107); details.ActiveLinkColor = Color.Goldenrod;
             output.SetBounds(30, 590, 898, 145); output.Multiline = true; output.ReadOnly = true; output.ScrollBars = ScrollBars.Vertical; output.Visible = false; output.BorderStyle = BorderStyle.FixedSingle; output.BackColor = Color.FromArgb(14, 18, 21); output.ForeColor = Color.FromArgb(184, 187, 183); output.Font = new Font("Consolas", 9F);
             details.LinkClicked += (s, e) => ToggleDetails(!output.Visible);
-            this.Controls.AddRange(new Control[] { banner, divider, title, version, status, currentFile, progress, update, play, details, output });
+            this.Controls.AddRange(new Control[] { banner, divider, title, version, status, currentFile, progress, retry, play, details, output });
             // The first check runs on Shown, and Retry repeats it. Check ignores calls made while
             // another step is running.
-            update.Click += async (s, e) => await Check();
+            retry.Click += async (s, e) => await Check();
             play.Click += async (s, e) => {
                 // The same button means Update or Play. A pending install takes priority over
                 // launching.
@@ -126,10 +126,10 @@ namespace EvtaLia {
             session = new PatcherSession(engine, config.internet);
         }
         private void RenderState() {
-            update.Enabled = !busy;
+            retry.Enabled = !busy;
             // Retry shows only when idle and there is either no session or a failed check that
             // produced no plan.
-            update.Visible = !busy && (session == null || session.State == PatcherState.Failed && session.Plan == null);
+            retry.Visible = !busy && (session == null || session.State == PatcherState.Failed && session.Plan == null);
             if (busy) {
                 // While working, the main button stays visible but disabled, and its text names
                 // the current step.
