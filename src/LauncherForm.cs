@@ -11,7 +11,6 @@ namespace EvtaLia {
     /// step to run at a time.
     /// </summary>
     public class LauncherForm : Form {
-        private const string PatcherVersion = BuildVersion.Value;
         private readonly Button retry = new Button();
         private readonly Button play = new Button();
         private readonly Label status = new Label();
@@ -42,7 +41,7 @@ namespace EvtaLia {
             using (var image = Image.FromStream(stream)) banner.Image = new Bitmap(image);
             var divider = new Panel { Location = new Point(0, 320), Size = new Size(960, 2), BackColor = Color.FromArgb(150, 112, 53) };
             var title = new Label { Text = "DORVADOR Patcher", Location = new Point(28, 346), AutoSize = true, Font = new Font("Segoe UI Semibold", 18F) };
-            version.Text = PatcherVersion;
+            version.Text = BuildVersion.Value;
             version.TextAlign = ContentAlignment.MiddleRight;
             version.Location = new Point(700, 346);
             version.Size = new Size(230, 32);
